@@ -172,7 +172,7 @@ namespace DLPlayer
         /// Returns whether the file may be added or played. la_url stays null for MP4 files and is
         /// empty or null for non-DRM ASF files.
         /// </summary>
-        static bool CheckLaUrl(out string la_url, string path)
+        internal static bool CheckLaUrl(out string la_url, string path)
         {
             la_url = null;
             try

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shapes;
 using System.Windows.Browser;
+using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Microsoft.SilverlightMediaFramework.Utilities.Extensions;
 using System.Reflection;
