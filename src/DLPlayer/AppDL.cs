@@ -294,9 +294,9 @@ namespace DLPlayer
 		{
 			try {
 				string errorMsg = e.ExceptionObject.Message + e.ExceptionObject.StackTrace;
-				// Quotes and CRLF are escaped, because the message is inserted into a JavaScript
-				// string literal.
-				errorMsg = errorMsg.Replace ('"', '\'').Replace ("\r\n", "\\n");
+				// Quotes and line breaks (CRLF or LF) are escaped, because the message is inserted
+				// into a JavaScript string literal.
+				errorMsg = errorMsg.Replace ('"', '\'').Replace ("\r\n", "\\n").Replace ("\n", "\\n");
 				HtmlPage.Window.Eval ("throw new Error(\"Unhandled Error in Silverlight Application " + errorMsg + "\");");
 			} catch (Exception) {}
 		}

@@ -291,6 +291,8 @@ namespace DLPlayer
                 // CurrentPlaylistItem is cleared before the new playlist is assigned and set again
                 // afterwards; resuming does not reach the saved position without this order.
                 this.player_page.Player.CurrentPlaylistItem = null;
+                // The player parks a finished list with AutoPlay off, so it is switched on again here.
+                this.player_page.Player.AutoPlay = true;
                 this.player_page.Player.Playlist = pis;
                 if (current_pi != null)
                 {

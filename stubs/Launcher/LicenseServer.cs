@@ -42,24 +42,29 @@ public class LicenseServer
 
     void Handle(NetworkStream stream)
     {
-        var reader = new StreamReader(stream, Encoding.UTF8);
-        string requestLine = reader.ReadLine() ?? "";
-        string host = "localhost", line;
+        var head = new List<byte>();
+        while (head.Count < 4 || Encoding.ASCII.GetString(head.GetRange(head.Count - 4, 4).ToArray()) != "\r\n\r\n") {
+            int b = stream.ReadByte();
+            if (b < 0) return;
+            head.Add((byte)b);
+        }
+        var lines = Encoding.ASCII.GetString(head.ToArray()).Split("\r\n");
+        string requestLine = lines[0], host = "localhost";
         int length = 0;
-        while (!string.IsNullOrEmpty(line = reader.ReadLine())) {
+        foreach (var line in lines) {
             var header = line.Split(':', 2);
             if (header[0].Equals("Host", StringComparison.OrdinalIgnoreCase)) host = header[1].Trim();
             if (header[0].Equals("Content-Length", StringComparison.OrdinalIgnoreCase)) length = int.Parse(header[1]);
         }
-        var body = new char[length];
-        for (int read = 0; read < length; ) read += reader.Read(body, read, length - read);
-        var customData = Regex.Match(new string(body), "<CustomData>(.*?)</CustomData>").Groups[1].Value;
+        var body = new byte[length];
+        for (int read = 0, n = 1; read < length && n > 0; read += n) n = stream.Read(body, read, length - read);
+        var customData = Regex.Match(Encoding.UTF8.GetString(body), "<CustomData>(.*?)</CustomData>").Groups[1].Value;
         var request = requestLine + " Host: " + host + " CustomData: " + customData;
         lock (Received) Received.Add(request);
         log.WriteLine("[licence server] " + request);
         var response = Encoding.UTF8.GetBytes("<LicenseResponse><Refused/><RedirectUrl>" + SecurityElement.Escape("http://" + host + "/licensing") + "</RedirectUrl></LicenseResponse>");
-        var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/xml\r\nContent-Length: " + response.Length + "\r\nConnection: close\r\n\r\n");
-        stream.Write(head, 0, head.Length);
+        var status = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/xml\r\nContent-Length: " + response.Length + "\r\nConnection: close\r\n\r\n");
+        stream.Write(status, 0, status.Length);
         stream.Write(response, 0, response.Length);
     }
 }

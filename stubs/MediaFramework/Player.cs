@@ -163,7 +163,7 @@ namespace Microsoft.SilverlightMediaFramework.Core
         public event EventHandler<CustomEventArgs<IList<PlaylistItem>>> PlaylistChanged;
         public event EventHandler PlaylistReachedEnd;
 
-        public bool AutoPlay { get; set; }
+        public bool AutoPlay { get; set; } = true;
         public bool AllowFullScreenPinning { get; set; }
         public ContentControl MediaPresenterElement { get; private set; }
         public IMediaPlugin ActiveMediaPlugin { get; private set; }

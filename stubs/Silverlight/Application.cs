@@ -51,24 +51,31 @@ namespace System.Windows
         public Window MainWindow { get { return System.Windows.Host.Current.Window; } }
         public SilverlightHost Host { get { return System.Windows.Host.Current.SilverlightHost; } }
 
+        InstallState? state;
+
         /// <summary>The install state lasts for the source's origin, as a file in the host's data folder.</summary>
-        public InstallState InstallState { get { return File.Exists(InstallRecord) ? InstallState.Installed : InstallState.NotInstalled; } }
-        internal string InstallRecord { get { return System.Windows.Host.Current.DataFile("installed", Host.Source.GetComponents(UriComponents.SchemeAndServer | UriComponents.Path, UriFormat.Unescaped)); } }
+        public InstallState InstallState { get { return state ?? (File.Exists(InstallRecord) ? InstallState.Installed : InstallState.NotInstalled); } }
+        string InstallRecord { get { return System.Windows.Host.Current.DataFile("installed", Host.Source.GetComponents(UriComponents.SchemeAndServer | UriComponents.Path, UriFormat.Unescaped)); } }
 
         public bool Install()
         {
-            if (IsRunningOutOfBrowser || InstallState == InstallState.Installed) throw new InvalidOperationException("already installed");
-            SetInstallState(InstallState.Installing, null);
-            SetInstallState(InstallState.Installed, Host.Source.ToString());
+            if (IsRunningOutOfBrowser || InstallState != InstallState.NotInstalled) throw new InvalidOperationException("not installable now");
+            SetInstallState(InstallState.Installing);
+            SetInstallState(InstallState.Installed);
             return true;
         }
 
-        internal void SetInstallState(InstallState state, string record)
+        /// <summary>Each change is raised in turn on the UI thread, with the state it names.</summary>
+        internal void SetInstallState(InstallState value)
         {
-            if (record != null) File.WriteAllText(InstallRecord, record);
-            else if (state == InstallState.NotInstalled) File.Delete(InstallRecord);
-            System.Windows.Host.Current.Print("[host] install state: " + state);
-            Deployment.Current.Dispatcher.BeginInvoke(() => { var h = InstallStateChanged; if (h != null) h(this, EventArgs.Empty); });
+            Deployment.Current.Dispatcher.BeginInvoke(() => {
+                state = value;
+                if (value == InstallState.Installed) File.WriteAllText(InstallRecord, Host.Source.ToString());
+                if (value == InstallState.NotInstalled) File.Delete(InstallRecord);
+                System.Windows.Host.Current.Print("[host] install state: " + value);
+                var h = InstallStateChanged;
+                if (h != null) h(this, EventArgs.Empty);
+            });
         }
 
         /// <summary>Compares the application at the source's origin (a file URI) with the running one; a

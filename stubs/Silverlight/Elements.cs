@@ -221,7 +221,9 @@ namespace System.Windows.Controls
     public class ChildWindow : ContentControl
     {
         public string Title { get; set; }
-        public bool? DialogResult { get; set; }
+        bool? result;
+        /// <summary>Setting it closes the dialog.</summary>
+        public bool? DialogResult { get { return result; } set { result = value; Close(); } }
         public event EventHandler Closed;
         public void Show() { Visibility = Visibility.Visible; Host.Current.Dialogs.Add(this); }
         public void Close()

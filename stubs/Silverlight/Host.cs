@@ -190,8 +190,9 @@ namespace System.Windows
             case "message": Invoke(() => PageMessage(args[0], string.Join(" ", args.Skip(1)))); break;
             case "fullscreen": Invoke(() => SilverlightHost.Content.IsFullScreen = args[0] == "on"); break;
             case "window": Invoke(() => { Window.Left = double.Parse(args[0]); Window.Top = double.Parse(args[1]); Window.Width = double.Parse(args[2]); Window.Height = double.Parse(args[3]); }); break;
-            case "uninstall": Invoke(() => app.SetInstallState(InstallState.NotInstalled, null)); break;
+            case "uninstall": Invoke(() => app.SetInstallState(InstallState.NotInstalled)); break;
             case "close": Invoke(Close); return;
+            case "throw": Invoke(() => { throw new InvalidOperationException(string.Join(" ", args)); }); break;
             default:
                 Action<string[]> extra;
                 if (!Commands.TryGetValue(words[0], out extra)) { Print("[host] unknown command: " + words[0]); return; }
