@@ -330,7 +330,7 @@ namespace Microsoft.SilverlightMediaFramework.Core
             get
             {
                 return string.Format("[{0}{1} at {2:hh\\:mm\\:ss} of {3:hh\\:mm\\:ss}, rate {4}, volume {5}{6}]", state,
-                    current == null ? "" : " " + (current.Title ?? current.MediaSource.ToString()), PlaybackPosition, EndPosition,
+                    current == null ? "" : " " + (current.Title ?? current.MediaSource.ToString()) + " " + current.DeliveryMethod, PlaybackPosition, EndPosition,
                     Plugin == null ? 1.0 : Plugin.PlaybackRate, volume, muted ? " muted" : "");
             }
         }
