@@ -78,6 +78,7 @@ namespace Microsoft.SilverlightMediaFramework.Plugins.Progressive
         internal void Open(Uri source)
         {
             element.Source = source;
+            if (!source.IsFile) throw new NotSupportedException("only local files can be read here");
             using (var fs = File.OpenRead(source.LocalPath)) ReadBoxes(new BinaryReader(fs), fs.Length);
         }
 

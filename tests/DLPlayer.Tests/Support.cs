@@ -31,8 +31,8 @@ class Launch : IDisposable
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["SLHOST_HOME"] = Path.Combine(Dir, "host");
         psi.Environment["XDG_DATA_HOME"] = Path.Combine(Dir, "data");
-        foreach (var key in new[] { "http_proxy", "HTTP_PROXY", "no_proxy", "NO_PROXY" }) psi.Environment.Remove(key);
-        if (Proxy != null) psi.Environment["http_proxy"] = Proxy;
+        foreach (var key in new[] { "http_proxy", "HTTP_PROXY", "https_proxy", "HTTPS_PROXY", "no_proxy", "NO_PROXY" }) psi.Environment.Remove(key);
+        if (Proxy != null) psi.Environment["http_proxy"] = psi.Environment["https_proxy"] = Proxy;
         return Process.Start(psi);
     }
 

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("GarteriaExample")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+5a131cfe51c494d4d61a758df44aabf0d49c023a")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+73eab9813bd0d8f4bc8c075d2b715f81f5b89374")]
 [assembly: System.Reflection.AssemblyProductAttribute("GarteriaExample")]
 [assembly: System.Reflection.AssemblyTitleAttribute("GarteriaExample")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
