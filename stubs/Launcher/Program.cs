@@ -47,6 +47,8 @@ static class Program
             host.Command("close");
         }) { IsBackground = true }.Start();
         host.ClosedHandle.WaitOne();
+        // The application's own threads (the beacon loop) end with the host, as the plug-in's did.
+        Environment.Exit(0);
         return 0;
     }
 }
