@@ -246,7 +246,7 @@ namespace System.Windows
             var sb = new StringBuilder();
             Invoke(() => {
                 sb.AppendLine("=== screen: " + (OutOfBrowser ? "window " + Window : "in the browser") + (SilverlightHost.Content.IsFullScreen ? ", full screen" : ""));
-                foreach (var root in Roots) Describe(sb, root, root is ChildWindow ? "dialog " : "");
+                foreach (var root in Roots) Describe(sb.Append(root is ChildWindow ? "dialog " : ""), root, "");
                 sb.Append("=== end");
             });
             Print(sb.ToString());

@@ -29,8 +29,9 @@ public class StartTests
             first.StandardInput.WriteLine("window 100 50 640 480");
             first.StandardInput.WriteLine("pick " + mp4);
             first.StandardInput.WriteLine("click btnAdd");
+            for (string line = ""; line != null && !line.StartsWith("[dialog]"); line = first.StandardOutput.ReadLine()) { }
             var firstOutput = first.StandardOutput.ReadToEndAsync();
-            Thread.Sleep(2500);
+            Thread.Sleep(500);
             var second = l.Run("wait 1000", "screen");
             Assert.True(first.WaitForExit(10000));
             Assert.Contains("[host] closed", firstOutput.Result);
