@@ -129,7 +129,6 @@ namespace Microsoft.SilverlightMediaFramework.Core
     public class VolumeControl : Control
     {
         public bool IsMuted { get; set; }
-        public double VolumeLevel { get; set; }
     }
 
     public class SMFPlayer : Control

@@ -47,7 +47,7 @@ namespace System.Windows.Browser
     {
         internal HtmlElement(string tagName) { TagName = tagName; }
         public string TagName { get; private set; }
-        public string Id { get { return Convert.ToString(GetProperty("id")); } set { Properties["id"] = value; } }
+        string Id { get { return Convert.ToString(GetProperty("id")); } }
         public void SetAttribute(string name, string value) { Properties[name] = value; Host.Current.Print("[page] <" + TagName + " " + Id + "> " + name + "=" + value); }
         public void SetStyleAttribute(string name, string value) { Properties["style:" + name] = value; Host.Current.Print("[page] <" + TagName + " " + Id + "> style " + name + ": " + value); }
         public void AppendChild(HtmlElement element) { Host.Current.Print("[page] <" + element.TagName + " " + element.Id + "> added to <" + TagName + ">"); }
@@ -81,6 +81,5 @@ namespace System.Windows.Browser
     public static class HttpUtility
     {
         public static string UrlDecode(string s) { return WebUtility.UrlDecode(s); }
-        public static string UrlEncode(string s) { return WebUtility.UrlEncode(s); }
     }
 }

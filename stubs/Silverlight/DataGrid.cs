@@ -7,19 +7,16 @@ using System.Linq;
 
 namespace System.Windows.Data
 {
-    public enum BindingMode { OneWay, TwoWay }
     public class Binding
     {
         public Binding(string path) { Path = path; }
         public string Path { get; set; }
-        public BindingMode Mode { get; set; }
         internal object Get(object item) { var p = item.GetType().GetProperty(Path); return p == null ? null : p.GetValue(item); }
     }
 }
 
 namespace System.Windows.Controls
 {
-    public enum DataGridSelectionMode { Single, Extended }
     public enum DataGridEditAction { Cancel, Commit }
     public class DataGridCellEditEndedEventArgs : EventArgs
     {
@@ -41,8 +38,6 @@ namespace System.Windows.Controls
         int selected = -1;
         public DataGrid() { Columns = new List<DataGridColumn>(); }
         public List<DataGridColumn> Columns { get; private set; }
-        public bool AutoGenerateColumns { get; set; }
-        public DataGridSelectionMode SelectionMode { get; set; }
         public event SelectionChangedEventHandler SelectionChanged;
         public event EventHandler<DataGridCellEditEndedEventArgs> CellEditEnded;
 
@@ -72,7 +67,6 @@ namespace System.Windows.Controls
                 if (h != null) h(this, new SelectionChangedEventArgs());
             }
         }
-        public object SelectedItem { get { return selected < 0 ? null : Rows[selected]; } }
 
         // The selected row keeps its selection when rows move around it; removing it clears the selection.
         void Items_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)

@@ -13,8 +13,6 @@ using System.Windows.Threading;
 namespace System.Windows
 {
     public enum Visibility { Visible, Collapsed }
-    public enum HorizontalAlignment { Left, Center, Right, Stretch }
-    public enum VerticalAlignment { Top, Center, Bottom, Stretch }
 
     public struct Thickness
     {
@@ -24,7 +22,7 @@ namespace System.Windows
         public override string ToString() { return string.Format("{0:0.#},{1:0.#},{2:0.#},{3:0.#}", Left, Top, Right, Bottom); }
     }
 
-    public class RoutedEventArgs : EventArgs { public object OriginalSource { get; set; } }
+    public class RoutedEventArgs : EventArgs { }
     public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
     public class SizeChangedEventArgs : RoutedEventArgs { }
     public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
@@ -41,7 +39,6 @@ namespace System.Windows
     public class DependencyObject
     {
         public Dispatcher Dispatcher { get { return Deployment.Current.Dispatcher; } }
-        public bool CheckAccess() { return Dispatcher.CheckAccess(); }
     }
 
     public class UIElement : DependencyObject
@@ -58,12 +55,8 @@ namespace System.Windows
     {
         double width = double.NaN, height = double.NaN;
         public string Name { get; set; }
-        public object Tag { get; set; }
-        public object DataContext { get; set; }
         public FrameworkElement Parent { get; internal set; }
         public Thickness Margin { get; set; }
-        public HorizontalAlignment HorizontalAlignment { get; set; }
-        public VerticalAlignment VerticalAlignment { get; set; }
         public double Width { get { return width; } set { width = value; } }
         public double Height { get { return height; } set { height = value; } }
         public double ActualWidth { get { return !double.IsNaN(width) ? width : Parent != null ? Parent.ActualWidth : Host.Current.ContentSize.Width; } }
@@ -100,7 +93,6 @@ namespace System.Windows
 
     public class ResourceDictionary : Dictionary<object, object> { }
 
-    public class Setter { public string Property { get; set; } public object Value { get; set; } }
 }
 
 namespace System.Windows.Controls
@@ -160,8 +152,8 @@ namespace System.Windows.Controls
         internal override IEnumerable<FrameworkElement> VisualChildren { get { return Children.OfType<FrameworkElement>(); } }
     }
 
-    public class RowDefinition { public string Height { get; set; } }
-    public class ColumnDefinition { public string Width { get; set; } }
+    public class RowDefinition { }
+    public class ColumnDefinition { }
     public class Grid : Panel
     {
         public List<RowDefinition> RowDefinitions { get; private set; }
@@ -238,9 +230,7 @@ namespace System.Windows.Controls
     public class OpenFileDialog
     {
         public bool Multiselect { get; set; }
-        public string Filter { get; set; }
         public IEnumerable<IO.FileInfo> Files { get; private set; }
-        public IO.FileInfo File { get { return Files == null ? null : Files.FirstOrDefault(); } }
         public bool? ShowDialog()
         {
             var picked = Host.Current.TakePicked();
@@ -259,7 +249,7 @@ namespace System.Windows.Controls.Primitives
     public class ButtonBase : ContentControl
     {
         public event RoutedEventHandler Click;
-        internal virtual void OnClick() { var h = Click; if (h != null) h(this, new RoutedEventArgs { OriginalSource = this }); }
+        internal virtual void OnClick() { var h = Click; if (h != null) h(this, new RoutedEventArgs()); }
     }
     public class ToggleButton : ButtonBase
     {
@@ -310,11 +300,10 @@ namespace System.Windows.Media.Imaging
 
 namespace System.Windows.Media.Animation
 {
-    /// <summary>No animation: Begin only records that the storyboard ran, for the screen.</summary>
+    /// <summary>No animation.</summary>
     public class Storyboard
     {
-        public int BeginCount { get; private set; }
-        public void Begin() { BeginCount++; }
+        public void Begin() { }
     }
 }
 

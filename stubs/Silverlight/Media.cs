@@ -9,9 +9,8 @@ namespace System.Windows.Media
 {
     public class AcquireLicenseCompletedEventArgs : EventArgs
     {
-        internal AcquireLicenseCompletedEventArgs(bool cancelled, string license) { Cancelled = cancelled; ResponseCustomData = license; }
+        internal AcquireLicenseCompletedEventArgs(bool cancelled) { Cancelled = cancelled; }
         public bool Cancelled { get; private set; }
-        public string ResponseCustomData { get; private set; }
     }
 
     public class LicenseAcquirer
@@ -32,17 +31,17 @@ namespace System.Windows.Media
 
         protected virtual void OnAcquireLicense(Stream licenseChallenge, Uri licenseServerUri) { CancelAsync(); }
 
-        protected void SetLicenseResponse(Stream licenseResponse) { Complete(false, new StreamReader(licenseResponse).ReadToEnd()); }
+        protected void SetLicenseResponse(Stream licenseResponse) { Complete(false); }
 
-        public void CancelAsync() { Complete(true, null); }
+        public void CancelAsync() { Complete(true); }
 
-        void Complete(bool cancelled, string license)
+        void Complete(bool cancelled)
         {
             if (!pending) return;
             pending = false;
             Deployment.Current.Dispatcher.BeginInvoke(() => {
                 var h = AcquireLicenseCompleted;
-                if (h != null) h(this, new AcquireLicenseCompletedEventArgs(cancelled, license));
+                if (h != null) h(this, new AcquireLicenseCompletedEventArgs(cancelled));
             });
         }
     }

@@ -39,15 +39,6 @@ namespace System.IO.IsolatedStorage
                 values[key] = value;
             }
         }
-        public bool Contains(string key) { return values.ContainsKey(key); }
-        public bool Remove(string key) { return values.Remove(key); }
-        public bool TryGetValue<T>(string key, out T value)
-        {
-            object v;
-            bool ok = values.TryGetValue(key, out v) && v is T;
-            value = ok ? (T)v : default(T);
-            return ok;
-        }
 
         public void Save()
         {

@@ -102,8 +102,7 @@ namespace System.Windows
         {
             if (t == typeof(string) || t == typeof(object)) return s;
             if (t == typeof(Binding)) {
-                var parts = s.Trim('{', '}').Split(',').Select(p => p.Trim()).ToList();
-                return new Binding(parts[0].Substring("Binding".Length).Trim()) { Mode = parts.Contains("Mode=TwoWay") ? BindingMode.TwoWay : BindingMode.OneWay };
+                return new Binding(s.Trim('{', '}').Split(',')[0].Substring("Binding".Length).Trim());
             }
             t = Nullable.GetUnderlyingType(t) ?? t;
             if (t.IsEnum) return Enum.Parse(t, s, true);
