@@ -38,13 +38,13 @@ namespace DLPlayer
 			if (!header_found) {
 				throw new Exception("header object not found");
 			}
+			if (String.IsNullOrEmpty(info.la_url)) {
+				info.la_url = license_url;
+			}
 		}
 
 		public LaInfo GetLaInfo()
 		{
-			if (String.IsNullOrEmpty(info.la_url)) {
-				info.la_url = license_url;
-			}
 			return info;
 		}
 
