@@ -14,8 +14,8 @@ static class Program
         if (args.Length > 0 && args[0] == "licence-server") {
             var server = new LicenseServer(args.Length > 1 ? int.Parse(args[1]) : 0, Console.Out);
             Console.WriteLine("[licence server] listening on 127.0.0.1:" + server.Port);
-            while (Console.ReadLine() != null) { }
-            return 0;
+            // Serves until the process is ended (Ctrl+C, kill); it reads no input, so it can run in the background.
+            Thread.Sleep(Timeout.Infinite);
         }
         bool browser = false;
         Type app = typeof(DLPlayer.App);

@@ -142,7 +142,10 @@ namespace Microsoft.SilverlightMediaFramework.Core
 
         static SMFPlayer()
         {
-            Host.Commands["end"] = args => Find(p => p.OnMediaEnded());
+            Host.Commands["end"] = args => Find(p => {
+                if (p.Plugin != null && p.Plugin.Duration > TimeSpan.Zero) p.Plugin.Position = p.Plugin.Duration;
+                p.OnMediaEnded();
+            });
             Host.Commands["volume"] = args => Find(p => p.VolumeLevel = double.Parse(args[0], System.Globalization.CultureInfo.InvariantCulture));
             Host.Commands["mute"] = args => Find(p => p.IsMuted = args[0] == "on");
         }

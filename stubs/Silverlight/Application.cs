@@ -78,8 +78,9 @@ namespace System.Windows
             });
         }
 
-        /// <summary>Compares the application at the source's origin (a file URI) with the running one; a
-        /// different one is downloaded into the host's data folder, to be used at the next start.</summary>
+        /// <summary>Compares the application at the source's origin (a file URI) with the installed one (the
+        /// running one until an update has been installed); a different one is downloaded into the host's data
+        /// folder, and the host installs it at the next start.</summary>
         public void CheckAndDownloadUpdateAsync()
         {
             var dispatcher = Deployment.Current.Dispatcher;
@@ -89,7 +90,8 @@ namespace System.Windows
                 try {
                     if (!Host.Source.IsFile) throw new NotSupportedException("no update from " + Host.Source.Scheme);
                     var origin = File.ReadAllBytes(Host.Source.LocalPath);
-                    var running = File.ReadAllBytes(GetType().Assembly.Location);
+                    var installed = System.Windows.Host.Current.DataFile("application", Host.Source.LocalPath);
+                    var running = File.ReadAllBytes(File.Exists(installed) ? installed : GetType().Assembly.Location);
                     available = !SHA256.HashData(origin).SequenceEqual(SHA256.HashData(running));
                     if (available) File.WriteAllBytes(System.Windows.Host.Current.DataFile("update", Host.Source.LocalPath), origin);
                 } catch (Exception ex) {

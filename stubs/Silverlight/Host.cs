@@ -53,6 +53,10 @@ namespace System.Windows
             var thread = host.Dispatcher.Thread = new Thread(host.Loop) { IsBackground = true, Name = "UI" };
             thread.Start();
             host.Print("[host] start " + appType.FullName + (outOfBrowser ? " out of browser" : " in the browser") + " from " + source);
+            if (outOfBrowser && source.IsFile && File.Exists(host.DataFile("update", source.LocalPath))) {
+                File.Move(host.DataFile("update", source.LocalPath), host.DataFile("application", source.LocalPath), true);
+                host.Print("[host] the downloaded update is now the installed application");
+            }
             host.Invoke(() => { host.app = (Application)Activator.CreateInstance(appType); host.app.RaiseStartup(initParams); });
             host.WaitIdle();
             host.PrintScreen();

@@ -18,7 +18,8 @@ public class ExampleTests
             var lines = output.Split('\n');
             Assert.Contains("TextBlock #MediaTitleTextBlock \"Hello\"", Launch.Screen(output));
             Assert.True(lines.Count(s => s.StartsWith("[script] movieBeacon(\"0:00:0")) >= 3);
-            Assert.Equal(2, lines.Count(s => s.StartsWith("[script] movieStop(\"0:00:0")));
+            Assert.Single(lines, s => s.StartsWith("[script] movieStop(\"0:00:0"));
+            Assert.Equal("[script] movieStop(\"2:00:00\", \"2:00:00\")", lines.Last(s => s.StartsWith("[script] movieStop")).TrimEnd());
             Assert.Contains("[Paused", Launch.Screen(output));
             Assert.DoesNotContain("movieComplete", output);
         }

@@ -61,7 +61,9 @@ public class StartTests
             var output = l.Run(new[] { "--source", new Uri(newer).ToString() }, "wait 500");
             Assert.Contains("[message] DLPlayer: Important update available. / Begin update right now.", output);
             Assert.Contains("[host] closed", output);
-            Assert.DoesNotContain("[message]", l.Run("wait 500"));
+            var next = l.Run(new[] { "--source", new Uri(newer).ToString() }, "wait 500");
+            Assert.Contains("[host] update check: up to date", next);
+            Assert.Contains("FileListPage", Launch.Screen(next));
             Assert.DoesNotContain("update check", l.Run(new[] { "--source", new Uri(newer).ToString(), "--query", "?sll=1" }, "wait 500"));
         }
     }
