@@ -90,10 +90,10 @@ namespace System.Windows
                 try {
                     if (!Host.Source.IsFile) throw new NotSupportedException("no update from " + Host.Source.Scheme);
                     var origin = File.ReadAllBytes(Host.Source.LocalPath);
-                    var installed = System.Windows.Host.Current.DataFile("application", Host.Source.LocalPath);
-                    var running = File.ReadAllBytes(File.Exists(installed) ? installed : GetType().Assembly.Location);
-                    available = !SHA256.HashData(origin).SequenceEqual(SHA256.HashData(running));
-                    if (available) File.WriteAllBytes(System.Windows.Host.Current.DataFile("update", Host.Source.LocalPath), origin);
+                    var installedFile = System.Windows.Host.Current.InstalledFile;
+                    var installed = File.ReadAllBytes(File.Exists(installedFile) ? installedFile : GetType().Assembly.Location);
+                    available = !SHA256.HashData(origin).SequenceEqual(SHA256.HashData(installed));
+                    if (available) File.WriteAllBytes(System.Windows.Host.Current.UpdateFile, origin);
                 } catch (Exception ex) {
                     error = ex;
                 }

@@ -53,8 +53,8 @@ namespace System.Windows
             var thread = host.Dispatcher.Thread = new Thread(host.Loop) { IsBackground = true, Name = "UI" };
             thread.Start();
             host.Print("[host] start " + appType.FullName + (outOfBrowser ? " out of browser" : " in the browser") + " from " + source);
-            if (outOfBrowser && source.IsFile && File.Exists(host.DataFile("update", source.LocalPath))) {
-                File.Move(host.DataFile("update", source.LocalPath), host.DataFile("application", source.LocalPath), true);
+            if (outOfBrowser && source.IsFile && File.Exists(host.UpdateFile)) {
+                File.Move(host.UpdateFile, host.InstalledFile, true);
                 host.Print("[host] the downloaded update is now the installed application");
             }
             host.Invoke(() => { host.app = (Application)Activator.CreateInstance(appType); host.app.RaiseStartup(initParams); });
@@ -175,6 +175,10 @@ namespace System.Windows
         {
             return Path.Combine(DataDir, kind + "-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key))).Substring(0, 16));
         }
+
+        /// <summary>The update downloaded for the source, and the copy installed from an earlier download.</summary>
+        internal string UpdateFile { get { return DataFile("update", SilverlightHost.Source.LocalPath); } }
+        internal string InstalledFile { get { return DataFile("application", SilverlightHost.Source.LocalPath); } }
 
         /// <summary>One typed command; returns after the application has settled, then prints the screen.</summary>
         public void Command(string line)
