@@ -147,12 +147,15 @@ namespace Garteria
 				// catch.
 				if(response.StatusCode != HttpStatusCode.OK)
 				{
+					response.Close();
 					this.CancelAcquireLicense();
 					return;
 				}
 				Stream data = response.GetResponseStream ();
 				StreamReader sr = new StreamReader (data);
 				string rs = sr.ReadToEnd ();
+				sr.Close();
+				response.Close();
 				
 				// The raw response goes to listeners only; nothing is applied until
 				// SetLicenseString is called, so a handler decides whether to retry or accept.

@@ -40,8 +40,11 @@ namespace Garteria {
 <head>
     <title></title>
     <script type=""text/javascript"">
+    function json_string(s) {
+        return '""' + String(s).replace(/[\\""\u0000-\u001f]/g, function (c) { return '\\u' + ('000' + c.charCodeAt(0).toString(16)).slice(-4); }) + '""';
+    }
     function message_handler(event) {
-        var json_str = '{""origin"":""' + event.origin + '"",""data"":""' + event.data + '""}';
+        var json_str = '{""origin"":' + json_string(event.origin) + ',""data"":' + json_string(event.data) + '}';
         window.external.notify(json_str);
     }
     var attached = false;
@@ -1266,8 +1269,9 @@ namespace Garteria {
                             //音声が視聴者に届くまでの遅延を考慮するとかなり前もって音量を変更しなければならない
                             //とりあえず小さい値に設定して精度の低さをごまかす
                             if ((0.49m < value && value < 2.01m) && !this.IsMuted) {
+                                var volume_level = base.VolumeLevel;
                                 base.VolumeLevel -= 0.01;
-                                base.VolumeLevel = base.VolumeLevel;
+                                base.VolumeLevel = volume_level;
                             }
                             var stb = this.GetTemplateChild("PlaySpeedTB") as TextBlock;
                             if (stb != null) {

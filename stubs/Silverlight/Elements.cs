@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -187,15 +188,28 @@ namespace System.Windows.Controls
         public string Value { get; private set; }
     }
 
-    /// <summary>Out-of-browser HTML view: the page is not run; the host shows what was loaded and called, and
-    /// hands a page message to ScriptNotify as the loaded page's script would.</summary>
+    /// <summary>Out-of-browser HTML view: nothing is drawn; the host shows what was loaded and called. The scripts
+    /// of a page loaded as a string run (Jint) with a window whose message listeners get the host's page messages
+    /// and whose external.notify raises ScriptNotify.</summary>
     public class WebBrowser : FrameworkElement
     {
+        const string PageWindow = "var __listeners = [];" +
+            "var window = { addEventListener: function (t, f) { __listeners.push(f); }, attachEvent: function (t, f) { __listeners.push(f); }," +
+            " external: { notify: function (s) { __notify(s); } } };" +
+            "var document = { getElementById: function (id) { return {}; } };" +
+            "function __post(o, d) { for (var i = 0; i < __listeners.length; i++) __listeners[i]({ origin: o, data: d }); }";
+        Jint.Engine page;
         public event EventHandler<NotifyEventArgs> ScriptNotify;
         public event Navigation.LoadCompletedEventHandler LoadCompleted;
         public string Shown { get; private set; }
-        public void NavigateToString(string html) { Shown = "(html, " + html.Length + " chars)"; Loaded(null); }
-        public void Navigate(Uri uri) { Shown = uri.ToString(); Loaded(uri); }
+        public void NavigateToString(string html)
+        {
+            Shown = "(html, " + html.Length + " chars)";
+            page = new Jint.Engine().SetValue("__notify", new Action<string>(RaiseScriptNotify)).Execute(PageWindow);
+            foreach (Match m in Regex.Matches(html, "<script[^>]*>(.*?)</script>", RegexOptions.Singleline)) page.Execute(m.Groups[1].Value);
+            Loaded(null);
+        }
+        public void Navigate(Uri uri) { Shown = uri.ToString(); page = null; Loaded(uri); }
         void Loaded(Uri uri)
         {
             Dispatcher.BeginInvoke(() => { var h = LoadCompleted; if (h != null) h(this, new Navigation.NavigationEventArgs(uri)); });
@@ -204,9 +218,12 @@ namespace System.Windows.Controls
         {
             Host.Current.Print("[browser] " + scriptName + "(" + string.Join(", ", args) + ")");
             if (scriptName == "redirect" && args.Length > 0) Shown = args[0];
+            if (page != null) page.Invoke(scriptName, args);
             return null;
         }
-        internal void RaiseScriptNotify(string value) { var h = ScriptNotify; if (h != null) h(this, new NotifyEventArgs(value)); }
+        /// <summary>A message posted to the loaded page (from its frame), as the page's window receives it.</summary>
+        internal void PostMessage(string origin, string data) { if (page != null) page.Invoke("__post", origin, data); }
+        void RaiseScriptNotify(string value) { var h = ScriptNotify; if (h != null) h(this, new NotifyEventArgs(value)); }
     }
 
     /// <summary>A dialog over the window; the host lists open dialogs on screen.</summary>

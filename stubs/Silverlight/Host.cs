@@ -234,12 +234,12 @@ namespace System.Windows
             target.RaiseDrop(new DragEventArgs { Data = new FileDrop { Files = files.Select(f => new FileInfo(f)).ToArray() } });
         }
 
-        /// <summary>A message posted to the page: out of browser the licensing page's script passes it on as
-        /// JSON through ScriptNotify; in the browser the hosting page's window raises "message".</summary>
+        /// <summary>A message posted to the page: out of browser the WebBrowser's loaded page gets it (its script
+        /// passes it on through ScriptNotify); in the browser the hosting page's window raises "message".</summary>
         void PageMessage(string origin, string data)
         {
             if (OutOfBrowser) {
-                foreach (var wb in Elements(true).OfType<WebBrowser>()) wb.RaiseScriptNotify("{\"origin\":\"" + origin + "\",\"data\":\"" + data + "\"}");
+                foreach (var wb in Elements(true).OfType<WebBrowser>()) wb.PostMessage(origin, data);
                 return;
             }
             var ev = new ScriptObject();

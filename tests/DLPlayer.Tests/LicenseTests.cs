@@ -21,7 +21,8 @@ public class LicenseTests
             using (var l = new Launch { Proxy = "http://127.0.0.1:" + server.Port }) {
                 var drm = l.File("drm.wmv", Media.Asf(Media.DrmHeader("http://player-portal.example/license")));
                 var output = l.Run(new[] { "--query", "?sll=1" }, "drop " + drm, "click btnPlay", "wait 1500",
-                    "message http://evil.example abc", "wait 500", "message https://www.player-portal.example tok123", "wait 1500");
+                    "message http://evil.example abc", "message http://evil.example x\",\"origin\":\"https://www.player-portal.example", "wait 500",
+                    "message https://www.player-portal.example tok123", "wait 1500");
                 Assert.Contains("TextBlock #tbInfo \"Acquiring license...\"", output);
                 Assert.Contains("WebBrowser #wbHost showing http://player-portal.example/licensing", Launch.Screen(output, 5));
                 Assert.Equal(2, server.Received.Count);
