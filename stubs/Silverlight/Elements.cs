@@ -190,13 +190,13 @@ namespace System.Windows.Controls
 
     /// <summary>Out-of-browser HTML view: nothing is drawn; the host shows what was loaded and called. The scripts
     /// of a page loaded as a string run (Jint) with a window whose message listeners get the host's page messages
-    /// and whose external.notify raises ScriptNotify.</summary>
+    /// and whose external.notify raises ScriptNotify; what the script points an element's src at is shown.</summary>
     public class WebBrowser : FrameworkElement
     {
         const string PageWindow = "var __listeners = [];" +
             "var window = { addEventListener: function (t, f) { __listeners.push(f); }, attachEvent: function (t, f) { __listeners.push(f); }," +
             " external: { notify: function (s) { __notify(s); } } };" +
-            "var document = { getElementById: function (id) { return {}; } };" +
+            "var document = { getElementById: function (id) { return { set src(u) { __show(u); } }; } };" +
             "function __post(o, d) { for (var i = 0; i < __listeners.length; i++) __listeners[i]({ origin: o, data: d }); }";
         Jint.Engine page;
         public event EventHandler<NotifyEventArgs> ScriptNotify;
@@ -205,7 +205,8 @@ namespace System.Windows.Controls
         public void NavigateToString(string html)
         {
             Shown = "(html, " + html.Length + " chars)";
-            page = new Jint.Engine().SetValue("__notify", new Action<string>(RaiseScriptNotify)).Execute(PageWindow);
+            page = new Jint.Engine().SetValue("__notify", new Action<string>(RaiseScriptNotify))
+                .SetValue("__show", new Action<string>(url => Shown = url)).Execute(PageWindow);
             foreach (Match m in Regex.Matches(html, "<script[^>]*>(.*?)</script>", RegexOptions.Singleline)) page.Execute(m.Groups[1].Value);
             Loaded(null);
         }
@@ -217,7 +218,6 @@ namespace System.Windows.Controls
         public object InvokeScript(string scriptName, params string[] args)
         {
             Host.Current.Print("[browser] " + scriptName + "(" + string.Join(", ", args) + ")");
-            if (scriptName == "redirect" && args.Length > 0) Shown = args[0];
             if (page != null) page.Invoke(scriptName, args);
             return null;
         }
