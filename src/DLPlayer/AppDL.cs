@@ -49,10 +49,10 @@ namespace DLPlayer
 			if(features == null){
 				features = new Features();
 				
-				bool is_mutil_language = features.CanUseMultiLanguage;
+				bool is_multi_language = features.CanUseMultiLanguage;
 				// Japanese is forced when multiple languages are unavailable; otherwise it follows
 				// the UI culture.
-				ui_culture_is_ja = !is_mutil_language || Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName == "ja";
+				ui_culture_is_ja = !is_multi_language || Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName == "ja";
 			}
 
 			Application app = Application.Current;
@@ -98,7 +98,7 @@ namespace DLPlayer
 						update_check = new UpdateCheck();
 						// Launcher starts skip the update check, but update_check is still set, so
 						// it is never created twice.
-						if(!is_from_launchaer){
+						if(!is_from_launcher){
 							update_check.StatusChanged += this.UpdateCheck_StatusChanged;
 							update_check.StartCheck();
 						}
@@ -133,7 +133,7 @@ namespace DLPlayer
 		public static bool is_not_installable;
 		
 		public static bool is_no_file_list;
-		public static bool is_from_launchaer;
+		public static bool is_from_launcher;
 		
 		public static bool is_file_mode;
 		
@@ -311,13 +311,13 @@ namespace DLPlayer
 				Regex regex = new Regex(@"[?&]sll=(?<sll>[^&]*)(?:&.*)?$", RegexOptions.IgnoreCase);
 				Match m = regex.Match(query);
 				if(m.Success){
-					is_from_launchaer = true;
+					is_from_launcher = true;
 				}
 				
 				Regex regex2 = new Regex(@"[?&]filepath=(?<filepath>[^&]*)(?:&.*)?$", RegexOptions.IgnoreCase);
 				Match m2 = regex2.Match(query);
 				if(m2.Success){
-					is_from_launchaer = true;
+					is_from_launcher = true;
 					filepath = HttpUtility.UrlDecode(m2.Groups["filepath"].Value);
 				}
 			}
@@ -378,7 +378,7 @@ namespace DLPlayer
 		public static void StartPlayer(string path)
 		{
 			// 再生画面以外から呼ぶときはis_file_modeをtrueにしてから呼ぶ
-			// 現設計では、2014-2-19 現在、is_from_launchaerも同時にtrueが入る(player_page_Drop除く)
+			// 現設計では、2014-2-19 現在、is_from_launcherも同時にtrueが入る(player_page_Drop除く)
 			if(is_file_mode){
 				// Does nothing outside file mode, because player_page exists only after
 				// CheckFromLauncher created it.

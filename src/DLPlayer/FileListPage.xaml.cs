@@ -674,7 +674,7 @@ namespace DLPlayer
 
         private void btnSettings_Click(object sender, RoutedEventArgs e)
         {
-            if (AppDL.is_from_launchaer)
+            if (AppDL.is_from_launcher)
             {
                 var win = new CWPlayerSettings();
                 win.Closed += Settings_Closed;

@@ -147,11 +147,11 @@ namespace Garteria
 				byte[] obj_info = ReadBytes(header_object_base_size, exc_string);
 				// http://msdn.microsoft.com/en-us/library/ms867215.aspx Header Object
 				// http://msdn.microsoft.com/en-us/library/ms868760.aspx Header Object
-				int objec_count = BitConverter.ToInt32(obj_info, 0);
+				int object_count = BitConverter.ToInt32(obj_info, 0);
 				// The child is limited to the rest of the header body and parses exactly the
 				// declared number of sub-objects.
 				AsfFile child = new AsfFile(_fs, size - header_object_base_size, false);
-				child.Parse(header_parser, objec_count);
+				child.Parse(header_parser, object_count);
 				// Returning false stops the top-level scan once the header has been handled.
 				return false;
 			}else{

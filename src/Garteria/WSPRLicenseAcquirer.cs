@@ -36,9 +36,9 @@ namespace Garteria
 		/// <summary>
 		/// Defaults to an empty delegate so raising the event never needs a null check.
 		/// </summary>
-		public event EventHandler<EventArgs> OnAquireStart = delegate {};
+		public event EventHandler<EventArgs> OnAcquireStart = delegate {};
 
-		public event EventHandler<OnAcquireResponseEventArgs> OnAquireResponse = delegate { };
+		public event EventHandler<OnAcquireResponseEventArgs> OnAcquireResponse = delegate { };
 
 		/// <summary>
 		/// Reads the whole challenge into a string, because it is posted again on each retry after
@@ -46,7 +46,7 @@ namespace Garteria
 		/// </summary>
 		protected override void OnAcquireLicense(Stream licenseChallenge, Uri licenseServerUri)
 		{
-			OnAquireStart(this,EventArgs.Empty);
+			OnAcquireStart(this,EventArgs.Empty);
 			try{
 				StreamReader reader = new StreamReader(licenseChallenge);
 				challenge_string = reader.ReadToEnd();
@@ -94,7 +94,7 @@ namespace Garteria
 
 		public void RetryAcquireLicense(string ext_custom_data)
 		{
-			OnAquireStart(this, EventArgs.Empty);
+			OnAcquireStart(this, EventArgs.Empty);
 
 			var la_url = resolved_la_url;
 			la_url += la_url.IndexOf('?') < 0 ? '?' : '&';
@@ -159,7 +159,7 @@ namespace Garteria
 				
 				// The raw response goes to listeners only; nothing is applied until
 				// SetLicenseString is called, so a handler decides whether to retry or accept.
-				OnAquireResponse(this,new OnAcquireResponseEventArgs(){responseStr = rs});
+				OnAcquireResponse(this,new OnAcquireResponseEventArgs(){responseStr = rs});
 				
 			}catch(Exception){
 				this.CancelAcquireLicense();

@@ -141,14 +141,14 @@ namespace Garteria {
             this.PlaylistReachedEnd += new EventHandler(Player_PlaylistReachedEnd);
 
             System.Windows.Interop.Content content = Application.Current.Host.Content;
-            content.FullScreenChanged += new EventHandler(HostConent_FullScreenChanged);
+            content.FullScreenChanged += new EventHandler(HostContent_FullScreenChanged);
         }
 
         /// <summary>
         /// This fires both on entering and on leaving full screen. StopFullscreenForAcquireUI
         /// checks IsFullScreen, so only entering has an effect.
         /// </summary>
-        void HostConent_FullScreenChanged(object sender, EventArgs e)
+        void HostContent_FullScreenChanged(object sender, EventArgs e)
         {
             this.StopFullscreenForAcquireUI(true);
         }
@@ -659,11 +659,11 @@ namespace Garteria {
                 }
                 var wspi = new WSPlaylistItem(){ la_url = sLAUrl, MediaSource = pi.MediaSource, DeliveryMethod = delivery_method, };
                 
-                TimeSpan start_posision;
+                TimeSpan start_position;
                 // StartPosition takes TimeSpan text such as "00:01:30". Text that cannot be parsed
                 // starts at the beginning.
-                if (initParams.ContainsKeyIgnoreCase(initParamsStartPosition) && TimeSpan.TryParse(initParams.GetEntryIgnoreCase(initParamsStartPosition), out start_posision)) {
-                    wspi.StartPosition = start_posision;
+                if (initParams.ContainsKeyIgnoreCase(initParamsStartPosition) && TimeSpan.TryParse(initParams.GetEntryIgnoreCase(initParamsStartPosition), out start_position)) {
+                    wspi.StartPosition = start_position;
                 }
 
                 playlist.Clear();
@@ -695,7 +695,7 @@ namespace Garteria {
             // The last report time is set one interval back, so the first movieBeacon goes out on
             // the next 100 ms poll instead of a full interval later.
             this.dtLastBeacon = DateTime.Now - new TimeSpan(0, 0, this.beacon_interval.Value);
-            // The thread is created once and then reused. StoptBeacon only clears the flag, and
+            // The thread is created once and then reused. StopBeacon only clears the flag, and
             // the loop keeps polling while the flag is off.
             if (this.threadBeacon == null) {
                 this.threadBeacon = new Thread(() => DoBeaconWork());
@@ -707,7 +707,7 @@ namespace Garteria {
         /// This returns true only when beacons were running, so movieStop or movieComplete is sent
         /// at most once per playing run, and never when no beacon interval was set.
         /// </summary>
-        protected bool StoptBeacon()
+        protected bool StopBeacon()
         {
             if (this.is_beacon_enabled) {
                 this.is_beacon_enabled = false;
@@ -775,7 +775,7 @@ namespace Garteria {
 
         protected void ReportStop()
         {
-            if (this.StoptBeacon()) {
+            if (this.StopBeacon()) {
                 TimeSpan playback = base.PlaybackPosition;
                 TimeSpan tsEnd = base.EndPosition;
                 this.InvokeScript("movieStop", new object[] { GetPts(playback), GetPts(tsEnd), });
@@ -784,7 +784,7 @@ namespace Garteria {
 
         protected void ReportComplete(TimeSpan last)
         {
-            if (this.StoptBeacon()) {
+            if (this.StopBeacon()) {
                 this.InvokeScript("movieComplete", new object[] { GetPts(last), });
             }
         }
@@ -816,7 +816,7 @@ namespace Garteria {
 
         #region WSPlayer: License
         /// <summary>
-        /// This is set while an acquisition runs, from OnAquireStart until AcquireLicenseCompleted.
+        /// This is set while an acquisition runs, from OnAcquireStart until AcquireLicenseCompleted.
         /// It lets a retry through while the plugin still reports Opening.
         /// </summary>
         bool isInAcquireLicense = false;
@@ -835,7 +835,7 @@ namespace Garteria {
             pla.LicenseServerUriOverride = this.GetCurrentPlayItemLicenseServerUri();
             pla.ChallengeCustomData = WSPRLicenseAcquirer.GetChallengeCustomData(this.init_param_custom_data);
 
-            pla.OnAquireStart += (sender, e) => {
+            pla.OnAcquireStart += (sender, e) => {
                 this.isInAcquireLicense = true;
                 this.UIStart();
             };
@@ -844,7 +844,7 @@ namespace Garteria {
             // the license. Otherwise the first RedirectUrl element, which has no namespace, opens
             // the licensing page. A response with neither cancels the acquisition. Each return
             // leaves the handler after the first match only.
-            pla.OnAquireResponse += (sender, e) => {
+            pla.OnAcquireResponse += (sender, e) => {
                 String sResponse = e.responseStr;
                 XElement xmlResponse = XElement.Parse(sResponse);
                 
@@ -922,9 +922,9 @@ namespace Garteria {
         void wbHost_ScriptNotify(object sender, NotifyEventArgs e)
         {
             try {
-                string sJason = e.Value;
+                string sJson = e.Value;
 
-                var jv = System.Json.JsonValue.Parse(sJason) as System.Json.JsonObject;
+                var jv = System.Json.JsonValue.Parse(sJson) as System.Json.JsonObject;
                 string sData = (string)jv["data"];
                 string sOrigin = (string)jv["origin"];
 
