@@ -439,7 +439,7 @@ namespace DLPlayer
 
             int count_added = 0;
             int count_added_skip = 0;
-            int count_added_valid = 0;
+            int count_not_valid = 0;
             foreach (var fi in files)
             {
                 // リストにあるかの確認
@@ -453,9 +453,7 @@ namespace DLPlayer
                 string la_url;
                 if (!CheckLaUrl(out la_url, fi.FullName))
                 {
-                    // This counts files rejected by CheckLaUrl; they are reported as "not
-                    // supported".
-                    ++count_added_valid;
+                    ++count_not_valid;
                     continue;
                 }
 
@@ -495,7 +493,7 @@ namespace DLPlayer
                 // エラーの場合
                 string message = null;
                 // 「追加済み + 再生できない」の組み合わせがあるので特別扱いする
-                if (count_added_skip > 0 && count_added_valid > 0)
+                if (count_added_skip > 0 && count_not_valid > 0)
                 {
                     message = is_ja ? "すでにリストにあるか再生できないファイルです" : "Already in list or not supported file.";
                 }
@@ -503,7 +501,7 @@ namespace DLPlayer
                 {
                     message = is_ja ? "すでにリストにあるファイルです" : "Already in list";
                 }
-                else if (count_added_valid > 0)
+                else if (count_not_valid > 0)
                 {
                     message = is_ja ? "再生できないファイルです" : "Not supported file.";
                 }

@@ -15,19 +15,19 @@ namespace DLPlayer
         void InitInstallPage()
         {
             this.Loaded += new RoutedEventHandler(InstallPage_Loaded);
-            this.button1.Click += new RoutedEventHandler(button1_Click);
+            this.btnInstall.Click += new RoutedEventHandler(btnInstall_Click);
         }
 
         void InstallPage_Loaded(object sender, RoutedEventArgs e)
         {
             // The button is enabled only if the app is not yet installed. It is disabled on click
             // so Install is not requested twice; a failure leaves it disabled.
-            button1.IsEnabled = App.Current.InstallState == InstallState.NotInstalled;
+            btnInstall.IsEnabled = App.Current.InstallState == InstallState.NotInstalled;
         }
 
-        private void button1_Click(object sender, RoutedEventArgs e)
+        private void btnInstall_Click(object sender, RoutedEventArgs e)
         {
-            button1.IsEnabled = false;
+            btnInstall.IsEnabled = false;
             if (App.Current.InstallState == InstallState.NotInstalled)
             {
                 try

@@ -76,12 +76,12 @@ public class StartTests
     public void InstallPageInstallsAndTheNextStartGoesToInstalled()
     {
         using (var l = new Launch()) {
-            var output = l.Run(InBrowser, "click button1");
-            Assert.DoesNotContain("[disabled]", Launch.Line(Launch.Screen(output, 1), "button1"));
+            var output = l.Run(InBrowser, "click btnInstall");
+            Assert.DoesNotContain("[disabled]", Launch.Line(Launch.Screen(output, 1), "btnInstall"));
             Assert.Contains("[navigate] http://player-portal.example/welcome", output);
             output = l.Run(InBrowser, "uninstall");
             Assert.Contains("[navigate] http://player-portal.example/installed", output);
-            Assert.Contains("[disabled]", Launch.Line(Launch.Screen(output), "button1"));
+            Assert.Contains("[disabled]", Launch.Line(Launch.Screen(output), "btnInstall"));
             Assert.Contains("[page] submit", output);
             Assert.DoesNotContain("[navigate]", l.Run(InBrowser));
         }
