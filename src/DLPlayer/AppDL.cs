@@ -210,9 +210,8 @@ namespace DLPlayer
 					window.Left = left.Value;
 					window.Width = width.Value;
 					window.Height = height.Value;
-					// WindowState is stored as uint because of the cast on save, so it is
-					// converted back through int.
-					window.WindowState = (WindowState)(int)state.Value;
+					// WindowState is stored as uint because of the cast on save.
+					window.WindowState = (WindowState)state.Value;
 					placement_setup = true;
 				}
 			} catch {
@@ -251,7 +250,7 @@ namespace DLPlayer
 				ais["WindowLeft"] = window.Left;
 				ais["WindowWidth"] = window.Width;
 				ais["WindowHeight"] = window.Height;
-				ais["WindowState"] = (uint)(int)window.WindowState;
+				ais["WindowState"] = (uint)window.WindowState;
 				ais.Save ();
 			}
 			// Cleared even when the size was invalid, so a later call does nothing until the next

@@ -16,8 +16,7 @@ namespace DLPlayer {
 		{
 			// The channel name is the XAP path, so every instance of the same app competes for the
 			// same receiver.
-			var appUri = Application.Current.Host.Source.AbsolutePath;
-			message_name = appUri;
+			message_name = Application.Current.Host.Source.AbsolutePath;
 			
 			Receiver = new LocalMessageReceiver(message_name);
 			Receiver.MessageReceived += Receiver_MessageReceived;

@@ -324,8 +324,6 @@ namespace DLPlayer
             {
                 // This is reached only when no item was playable. If every item was skipped for an
                 // empty path, no message is shown.
-                Action show_msg = null;
-
                 bool is_ja = AppDL.ui_culture_is_ja;
                 // エラーの場合
                 string message = null;
@@ -344,15 +342,11 @@ namespace DLPlayer
                 }
                 if (!string.IsNullOrEmpty(message))
                 {
-                    if (show_msg == null)
-                        show_msg = () =>
-                        {
-                            MessageBox.Show(message, Application.Current.MainWindow.Title, MessageBoxButton.OK);
-                        };
+                    SmartDispatcher.BeginInvoke(() =>
+                    {
+                        MessageBox.Show(message, Application.Current.MainWindow.Title, MessageBoxButton.OK);
+                    });
                 }
-
-                if (show_msg != null)
-                    SmartDispatcher.BeginInvoke(show_msg);
             }
         }
 
@@ -487,8 +481,6 @@ namespace DLPlayer
                 dgElement.SelectedIndex = this.elements.Count() - 1;
 
             {
-                Action show_msg = null;
-
                 bool is_ja = AppDL.ui_culture_is_ja;
                 // エラーの場合
                 string message = null;
@@ -507,15 +499,11 @@ namespace DLPlayer
                 }
                 if (!string.IsNullOrEmpty(message))
                 {
-                    if (show_msg == null)
-                        show_msg = () =>
-                        {
-                            MessageBox.Show(message, Application.Current.MainWindow.Title, MessageBoxButton.OK);
-                        };
+                    SmartDispatcher.BeginInvoke(() =>
+                    {
+                        MessageBox.Show(message, Application.Current.MainWindow.Title, MessageBoxButton.OK);
+                    });
                 }
-
-                if (show_msg != null)
-                    SmartDispatcher.BeginInvoke(show_msg);
             }
         }
 

@@ -240,15 +240,13 @@ namespace Garteria {
         /// </summary>
         private void Player_PlaylistReachedEnd(object sender, System.EventArgs e)
         {
-            WSPlayer p = this;
+            this.AutoPlay = false;
 
-            p.AutoPlay = false;
-
-            var pl = p.Playlist;
+            var pl = this.Playlist;
             if (pl != null && pl.Count > 0) {
                 pl[0].StartPosition = null;
             }
-            p.Playlist = null;
+            this.Playlist = null;
             this.pending_playlist = pl;
 
             if (this.use_replay_button && this.replay_button != null) {
@@ -443,7 +441,7 @@ namespace Garteria {
             if (!Application.Current.IsRunningOutOfBrowser) {
                 try {
                     HtmlPage.Window.Invoke("onMediaFailed",
-                        err_code.HasValue ? err_code.GetValueOrDefault() : 0,
+                        err_code ?? 0,
                         e.Value.Message);
                 } catch (Exception ) {
                 }
@@ -728,7 +726,7 @@ namespace Garteria {
                     var ts = DateTime.Now - this.dtLastBeacon;
 
                     // 指定時間経過したらレポートさせる
-                    if (ts > new TimeSpan(0, 0, (int)this.beacon_interval.Value)) {
+                    if (ts > new TimeSpan(0, 0, this.beacon_interval.Value)) {
                         this.dtLastBeacon = DateTime.Now;
 
                         // 指定したdispatcherを介してビーコン通知を呼び出す
@@ -858,8 +856,7 @@ namespace Garteria {
 
                     // リダイレクトの場合はURLを取得 
                     foreach (XElement xRedirectUrl in xmlResponse.Descendants("RedirectUrl")) {
-                        String ss = xRedirectUrl.Value;
-                        UIBrowseUrl(ss);
+                        UIBrowseUrl(xRedirectUrl.Value);
 						return;
 					}
 				}
@@ -1051,26 +1048,18 @@ namespace Garteria {
         /// </summary>
         void UIReset()
         {
-            Action a = null;
             if (this.UIEnabled) {
-                if (a == null) {
-                    a = () => {
-                        this.tbInfo.Visibility = Visibility.Collapsed; 
-                        if (this.wbContainer != null) this.wbContainer.Visibility = Visibility.Collapsed;
-                        if (this.wsHtmlHost != null) this.wsHtmlHost.HostVisible = false;
-                    };
-                }
-                System.Windows.Threading.SmartDispatcher.BeginInvoke(a);
+                System.Windows.Threading.SmartDispatcher.BeginInvoke(() => {
+                    this.tbInfo.Visibility = Visibility.Collapsed; 
+                    if (this.wbContainer != null) this.wbContainer.Visibility = Visibility.Collapsed;
+                    if (this.wsHtmlHost != null) this.wsHtmlHost.HostVisible = false;
+                });
             }
         }
         void UIOpening()
         {
-            Action a = null;
             if (this.UIEnabled && !System.Windows.Application.Current.IsRunningOutOfBrowser) {
-                if (a == null) {
-                    a = () => { this.tbInfo.Text = ui_culture_is_ja ? "再生の準備をしています（しばらくお待ちください）" : "Preparing for playback... (wait a moment)"; this.tbInfo.Visibility = Visibility.Visible; };
-                }
-                System.Windows.Threading.SmartDispatcher.BeginInvoke(a);
+                System.Windows.Threading.SmartDispatcher.BeginInvoke(() => { this.tbInfo.Text = ui_culture_is_ja ? "再生の準備をしています（しばらくお待ちください）" : "Preparing for playback... (wait a moment)"; this.tbInfo.Visibility = Visibility.Visible; });
             }
         }
 
@@ -1083,46 +1072,34 @@ namespace Garteria {
 
 		void UIIndividualizing()
 		{
-            Action a = null;
             if (this.UIEnabled) {
-                if (a == null) {
-                    a = () => { this.tbInfo.Text = ui_culture_is_ja ? "ライセンス初期化（しばらくお待ちください）" : "Individualizing... (wait a moment)"; this.tbInfo.Visibility = Visibility.Visible; };
-                }
-                System.Windows.Threading.SmartDispatcher.BeginInvoke(a);
+                System.Windows.Threading.SmartDispatcher.BeginInvoke(() => { this.tbInfo.Text = ui_culture_is_ja ? "ライセンス初期化（しばらくお待ちください）" : "Individualizing... (wait a moment)"; this.tbInfo.Visibility = Visibility.Visible; });
             }
 		}
         void UIStart()
         {
-            Action a = null;
             if (this.UIEnabled) {
-                if (a == null) {
-                    a = () => {
-                        this.tbInfo.Text = ui_culture_is_ja ? "ライセンスを取得" : "Acquiring license..."; this.tbInfo.Visibility = Visibility.Visible;
-                        this.NavigateToLicenseRequestHtml();
-                    };
-                }
-                System.Windows.Threading.SmartDispatcher.BeginInvoke(a);
+                System.Windows.Threading.SmartDispatcher.BeginInvoke(() => {
+                    this.tbInfo.Text = ui_culture_is_ja ? "ライセンスを取得" : "Acquiring license..."; this.tbInfo.Visibility = Visibility.Visible;
+                    this.NavigateToLicenseRequestHtml();
+                });
             }
         }
 
         void UIBrowseUrl(string url)
         {
-            Action a = null;
             if (this.UIEnabled && this.license_request_html_loaded) {
-                if (a == null) {
-                    a = () => {
-                        this.tbInfo.Visibility = Visibility.Collapsed;
-                        if (this.wbContainer != null) this.wbContainer.Visibility = Visibility.Visible;
-                        if (this.wbHost != null) this.wbHost.InvokeScript("redirect", url);
-                        if (this.wsHtmlHost != null) {
-                            this.wsHtmlHost.HostVisible = true;
-                            this.wsHtmlHost.NavigationUrl = url;
-                        }
+                System.Windows.Threading.SmartDispatcher.BeginInvoke(() => {
+                    this.tbInfo.Visibility = Visibility.Collapsed;
+                    if (this.wbContainer != null) this.wbContainer.Visibility = Visibility.Visible;
+                    if (this.wbHost != null) this.wbHost.InvokeScript("redirect", url);
+                    if (this.wsHtmlHost != null) {
+                        this.wsHtmlHost.HostVisible = true;
+                        this.wsHtmlHost.NavigationUrl = url;
+                    }
 
-                        this.StopFullscreenForAcquireUI(false);
-                    };
-                }
-                System.Windows.Threading.SmartDispatcher.BeginInvoke(a);
+                    this.StopFullscreenForAcquireUI(false);
+                });
             }
         }
 
@@ -1133,12 +1110,8 @@ namespace Garteria {
 
         void UICancel()
         {
-            Action a = null;
             if (this.UIEnabled) {
-                if (a == null) {
-                    a = () => { if (this.wbContainer != null) this.wbContainer.Visibility = Visibility.Collapsed; if (this.wsHtmlHost != null) this.wsHtmlHost.HostVisible = false; this.tbInfo.Text = ui_culture_is_ja ? "ライセンスの取得に失敗しました" : "Failed in acquiring license."; this.tbInfo.Visibility = Visibility.Visible; };
-                }
-                System.Windows.Threading.SmartDispatcher.BeginInvoke(a);
+                System.Windows.Threading.SmartDispatcher.BeginInvoke(() => { if (this.wbContainer != null) this.wbContainer.Visibility = Visibility.Collapsed; if (this.wsHtmlHost != null) this.wsHtmlHost.HostVisible = false; this.tbInfo.Text = ui_culture_is_ja ? "ライセンスの取得に失敗しました" : "Failed in acquiring license."; this.tbInfo.Visibility = Visibility.Visible; });
             }
         }
         #endregion
@@ -1240,12 +1213,12 @@ namespace Garteria {
         {
             // Steps are 0.1 in decimal, so ten steps from 1.0 reach exactly 2.0. A step outside
             // Minimum..Maximum is ignored and the label keeps its value.
-            this.SelectedPlaybackRate += (decimal)0.1;
+            this.SelectedPlaybackRate += 0.1m;
         }
 
         private void PlaySpeedDnBtn_Click(object sender, RoutedEventArgs e)
         {
-            this.SelectedPlaybackRate -= (decimal)0.1;
+            this.SelectedPlaybackRate -= 0.1m;
         }
         private void ResetPlaySpeed()
         {
