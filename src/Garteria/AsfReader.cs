@@ -6,12 +6,12 @@ namespace Garteria
 	// ファイルフォーマットは
 	// http://msdn.microsoft.com/en-us/library/ms779159.aspx
 	// で参照することができる
+	/// <summary>
+	/// Reads within a byte budget (_limit); reading or skipping past it throws with the
+	/// supplied or default message.
+	/// </summary>
 	class AsfReader
 	{
-		/// <summary>
-		/// Reads within a byte budget (_limit); reading or skipping past it throws with the
-		/// supplied or default message.
-		/// </summary>
 		protected const int sizeof_guid = 16;
 
 		protected FileStream _fs;
