@@ -27,8 +27,7 @@ namespace DLPlayer
 			if (!Uri.TryCreate(la_url, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)) {
 				return false;
 			}
-			return string.Equals(uri.Host, portal_domain, StringComparison.OrdinalIgnoreCase) ||
-				uri.Host.EndsWith("." + portal_domain, StringComparison.OrdinalIgnoreCase);
+			return Garteria.WSPlayer.IsValidMessageOrigin(la_url);
 		}
 
 		/// <summary>

@@ -925,7 +925,7 @@ namespace Garteria {
                 string sData = (string)jv["data"];
                 string sOrigin = (string)jv["origin"];
 
-                if (this.IsValidMessageOrigin(sOrigin)) {
+                if (IsValidMessageOrigin(sOrigin)) {
                     this.acquireUI_CustomDataCallback(sData);
                 }
             } catch {
@@ -940,7 +940,7 @@ namespace Garteria {
       {
           var data = e.EventObject.GetProperty("data") as string;
           var origin = e.EventObject.GetProperty("origin") as string;
-          if (this.IsValidMessageOrigin(origin)) {
+          if (IsValidMessageOrigin(origin)) {
               this.acquireUI_CustomDataCallback(data); 
           }
       }
@@ -1026,7 +1026,7 @@ namespace Garteria {
         /// "a.player-portal.example" passes, and the leading dot stops "xplayer-portal.example"
         /// from matching. A null, empty or relative origin is refused.
         /// </summary>
-        private bool IsValidMessageOrigin(string origin)
+        internal static bool IsValidMessageOrigin(string origin)
         {
             const string domain = "player-portal.example";
             Uri uri;
